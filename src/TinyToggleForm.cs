@@ -21,9 +21,10 @@ namespace TinyToggle
             this.BackColor = SystemColors.Info;
             this.ForeColor = SystemColors.InfoText;
             this.TopMost = this.settings.TopMost;
-            if (this.settings.Location.HasValue)
+            Point? location = this.settings.Location;
+            if (location.HasValue)
             {
-                this.Location = this.settings.Location.Value;
+                this.Location = location.Value;
             }
             else
             {

@@ -44,8 +44,7 @@ namespace TinyToggle.Tests
         [Fact]
         public void FirstItemHidesAndShowsTheWidget()
         {
-            TinyToggleContext context = new TinyToggleContext(null);
-            TinyToggleForm form = FormOf(context);
+            TinyToggleForm form = FormOf(new TinyToggleContext(null));
             ToolStripItem first = form.ContextMenuStrip.Items[0];
 
             first.PerformClick();
@@ -60,8 +59,7 @@ namespace TinyToggle.Tests
         [Fact]
         public void AlwaysOnTopIsCheckedAndKept()
         {
-            TinyToggleContext context = new TinyToggleContext(null);
-            TinyToggleForm form = FormOf(context);
+            TinyToggleForm form = FormOf(new TinyToggleContext(null));
             ToolStripMenuItem topMost = Item(form, "Always on top");
             bool before = form.TopMost;
 
@@ -79,13 +77,11 @@ namespace TinyToggle.Tests
         [Fact]
         public void PositionIsKeptByExitAndReset()
         {
-            TinyToggleContext context = new TinyToggleContext(null);
-            TinyToggleForm form = FormOf(context);
+            TinyToggleForm form = FormOf(new TinyToggleContext(null));
             form.Location = new Point(37, 53);
             Item(form, "Exit").PerformClick();
 
-            context = new TinyToggleContext(null);
-            form = FormOf(context);
+            form = FormOf(new TinyToggleContext(null));
             Assert.Equal(new Point(37, 53), form.Location);
             Item(form, "Reset position").PerformClick();
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
@@ -96,8 +92,7 @@ namespace TinyToggle.Tests
         [Fact]
         public void LeftDragMovesTheWidget()
         {
-            TinyToggleContext context = new TinyToggleContext(null);
-            TinyToggleForm form = FormOf(context);
+            TinyToggleForm form = FormOf(new TinyToggleContext(null));
             Point start = form.Location;
             MethodInfo mouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
             MethodInfo mouseMove = typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -113,8 +108,7 @@ namespace TinyToggle.Tests
         {
             using (EventWaitHandle activation = new EventWaitHandle(false, EventResetMode.AutoReset))
             {
-                TinyToggleContext context = new TinyToggleContext(activation);
-                TinyToggleForm form = FormOf(context);
+                TinyToggleForm form = FormOf(new TinyToggleContext(activation));
                 form.Hide();
                 activation.Set();
                 for (int i = 0; i < 40 && !form.Visible; i++)
@@ -131,8 +125,7 @@ namespace TinyToggle.Tests
         [Fact]
         public void ExitDisposesTheWidget()
         {
-            TinyToggleContext context = new TinyToggleContext(null);
-            TinyToggleForm form = FormOf(context);
+            TinyToggleForm form = FormOf(new TinyToggleContext(null));
 
             Item(form, "Exit").PerformClick();
             Assert.True(form.IsDisposed);
@@ -142,8 +135,7 @@ namespace TinyToggle.Tests
         public void StartWithWindowsFlipsTheRunValue()
         {
             bool before = StartupService.IsEnabled();
-            TinyToggleContext context = new TinyToggleContext(null);
-            TinyToggleForm form = FormOf(context);
+            TinyToggleForm form = FormOf(new TinyToggleContext(null));
             ToolStripMenuItem startup = Item(form, "Start with Windows");
             try
             {
