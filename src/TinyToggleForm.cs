@@ -32,7 +32,11 @@ namespace TinyToggle
             }
         }
 
-        public event EventHandler VisibilityChanged;
+        public event EventHandler VisibilityChanged
+        {
+            add { this.VisibleChanged += value; }
+            remove { this.VisibleChanged -= value; }
+        }
 
         public void SetAppMenu(ContextMenuStrip menu)
         {
@@ -60,16 +64,6 @@ namespace TinyToggle
             this.settings.Location = this.Location;
             this.settings.TopMost = this.TopMost;
             this.settings.Save();
-        }
-
-        protected override void OnVisibleChanged(EventArgs e)
-        {
-            base.OnVisibleChanged(e);
-            EventHandler handler = this.VisibilityChanged;
-            if (handler != null)
-            {
-                handler(this, e);
-            }
         }
 
         protected override void OnPaint(PaintEventArgs e)
